@@ -551,15 +551,21 @@ namespace PrivaVan
         private void cmdGO_Click(object sender, EventArgs e)
         {
             RestClient request = new RestClient();
+            request.EndPoint = tbxEndPoint.Text;
             debugOutput("Rest Client Created");
 
             string strResponse = string.Empty;
 
-            // makeRequest and debugOutput come from outside this file; the result is only passed
+            // makeRequest comes from outside this file; the result is only passed
             // to debugOutput.
             strResponse= request.makeRequest();
 
             debugOutput(strResponse);
+        }
+
+        private void debugOutput(string text)
+        {
+            tbxInfo.AppendText(" > " + text + "\r\n");
         }
 
         #endregion
