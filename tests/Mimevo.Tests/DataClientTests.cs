@@ -37,6 +37,17 @@ namespace Mimevo.Tests
             return frame;
         }
 
+        private static Dictionary<string, string>[] KinectParameters(string colorScale, string grayScale,
+            string colorCompress, string grayCompress)
+        {
+            Dictionary<string, string>[] pars = Session.Parameters();
+            pars[0]["ColorScale"] = colorScale;
+            pars[0]["GrayScale"] = grayScale;
+            pars[0]["ColorCompress"] = colorCompress;
+            pars[0]["GrayCompress"] = grayCompress;
+            return pars;
+        }
+
         private static string Output(ClientCommunication client, SensorType type, byte[] frame)
         {
             switch (type)
@@ -86,13 +97,7 @@ namespace Mimevo.Tests
         [Fact]
         public void KinectAndVoiceTrackerClientsDeliverFrames()
         {
-            Dictionary<string, string>[] pars = Session.Parameters();
-            pars[0]["ColorScale"] = "50";
-            pars[0]["GrayScale"] = "100";
-            pars[0]["ColorCompress"] = "80";
-            pars[0]["GrayCompress"] = "0";
-
-            using (Session kinect = DataClient(SensorType.Kinect, pars))
+            using (Session kinect = DataClient(SensorType.Kinect, KinectParameters("50", "100", "80", "0")))
             {
                 kinect.Send(151, new KinectSelection(true));
                 byte[] bytes = NextFrame(kinect, SensorType.Kinect, "kinectFrame");
@@ -125,13 +130,7 @@ namespace Mimevo.Tests
         [Fact]
         public void PauseResetsTheCountersAndResumeLetsFramesFlowAgain()
         {
-            Dictionary<string, string>[] pars = Session.Parameters();
-            pars[0]["ColorScale"] = "10";
-            pars[0]["GrayScale"] = "10";
-            pars[0]["ColorCompress"] = "0";
-            pars[0]["GrayCompress"] = "0";
-
-            using (Session kinect = DataClient(SensorType.Kinect, pars))
+            using (Session kinect = DataClient(SensorType.Kinect, KinectParameters("10", "10", "0", "0")))
             {
                 kinect.Send(151, new KinectSelection(true));
                 NextFrame(kinect, SensorType.Kinect, "kinectFrame");

@@ -115,15 +115,7 @@ namespace SenseLib.Acquisition.Kinect
             KinectFrame packed = frame.Copy();
             packed.ColorCompressed = this.colorCompression > 0;
             packed.GrayCompressed = this.grayCompression > 0;
-
-            if (packed.ColorCompressed)
-                packed.ColorImage = Compress(frame.ColorImage);
-            if (packed.GrayCompressed)
-            {
-                packed.DepthImage = Compress(frame.DepthImage);
-                packed.InfraImage = Compress(frame.InfraImage);
-                packed.BodyImage = Compress(frame.BodyImage);
-            }
+            Code(packed, Compress);
 
             return Serialization.Serialize(packed);
         }
@@ -131,15 +123,7 @@ namespace SenseLib.Acquisition.Kinect
         public KinectFrame BytesToFrame(byte[] bytes)
         {
             KinectFrame frame = Serialization.Deserialize<KinectFrame>(bytes);
-
-            if (frame.ColorCompressed)
-                frame.ColorImage = Decompress(frame.ColorImage);
-            if (frame.GrayCompressed)
-            {
-                frame.DepthImage = Decompress(frame.DepthImage);
-                frame.InfraImage = Decompress(frame.InfraImage);
-                frame.BodyImage = Decompress(frame.BodyImage);
-            }
+            Code(frame, Decompress);
             frame.ColorCompressed = false;
             frame.GrayCompressed = false;
 
@@ -150,6 +134,21 @@ namespace SenseLib.Acquisition.Kinect
         {
             this.CloseSensor();
             this.selection = null;
+        }
+
+        /// <summary>
+        /// Applies code to the colour image, and to the gray images, where the frame marks them compressed.
+        /// </summary>
+        private static void Code(KinectFrame frame, Func<byte[], byte[]> code)
+        {
+            if (frame.ColorCompressed)
+                frame.ColorImage = code(frame.ColorImage);
+            if (frame.GrayCompressed)
+            {
+                frame.DepthImage = code(frame.DepthImage);
+                frame.InfraImage = code(frame.InfraImage);
+                frame.BodyImage = code(frame.BodyImage);
+            }
         }
 
         private static Point[] Place(PointF[] fractions, int width, int height)
