@@ -236,60 +236,64 @@ namespace PrivaVan
         //FPS timer
         private void FpsTimer_Tick(object sender, EventArgs e)
         {
-            //Display acquisition frames per seconds
-            for (int i = 0; i < comServers.Count; i++)
+            // The list is changed under myLock by the event handlers.
+            lock (myLock)
             {
-                // Each sensor type updates its own tab's labels; if two clients share a type, the
-                // later one in the list overwrites the labels.
-                if (comServers[i].sensorType == SensorType.Kinect)
+                //Display acquisition frames per seconds
+                for (int i = 0; i < comServers.Count; i++)
                 {
-                    // The counters hold counts for the past interval; "{0:00.0}" shows 7 as
-                    // "07.0".
-                    lblKinectFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
-                    // "#,#" groups thousands and then ',' is swapped to '.', so 1234567 shows as
-                    // "1.234.567"; a zero count formats as an empty string.
-                    lblKinectBPS.Content = "B/s: " + String.Format("{0:#,#}",
-                                                        comServers[i].SensorFrameSizeCounter).Replace(',', '.');
-                }
-                else if (comServers[i].sensorType == SensorType.Localization)
-                {
-                    lblLocalizationFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
-                    lblLocalizationBPS.Content = "B/s: " + String.Format("{0:#,#}",
-                                                        comServers[i].SensorFrameSizeCounter).Replace(',', '.');
-                }
-                else if (comServers[i].sensorType == SensorType.SleepSensor)
-                {
-                    lblSleepSensorFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
-                    lblSleepSensorBPS.Content = "B/s: " + String.Format("{0:#,#}",
-                                                        comServers[i].SensorFrameSizeCounter).Replace(',', '.');
-                }
-                else if (comServers[i].sensorType == SensorType.PillDispenser)
-                {
-                    lblPillDispenserFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
-                    lblPillDispenserBPS.Content = "B/s: " + String.Format("{0:#,#}",
-                                                        comServers[i].SensorFrameSizeCounter).Replace(',', '.');
-                }
-                else if (comServers[i].sensorType == SensorType.Wristband)
-                {
-                    lblWristbandFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
-                    lblWristbandBPS.Content = "B/s: " + String.Format("{0:#,#}",
-                                                        comServers[i].SensorFrameSizeCounter).Replace(',', '.');
-                }
-                else if (comServers[i].sensorType == SensorType.VoiceTracker)
-                {
-                    lblVoiceTrackerFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
-                    lblVoiceTrackerBPS.Content = "B/s: " + String.Format("{0:#,#}",
-                                                        comServers[i].SensorFrameSizeCounter).Replace(',', '.');
-                }
+                    // Each sensor type updates its own tab's labels; if two clients share a type, the
+                    // later one in the list overwrites the labels.
+                    if (comServers[i].sensorType == SensorType.Kinect)
+                    {
+                        // The counters hold counts for the past interval; "{0:00.0}" shows 7 as
+                        // "07.0".
+                        lblKinectFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
+                        // "#,#" groups thousands and then ',' is swapped to '.', so 1234567 shows as
+                        // "1.234.567"; a zero count formats as an empty string.
+                        lblKinectBPS.Content = "B/s: " + String.Format("{0:#,#}",
+                                                            comServers[i].SensorFrameSizeCounter).Replace(',', '.');
+                    }
+                    else if (comServers[i].sensorType == SensorType.Localization)
+                    {
+                        lblLocalizationFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
+                        lblLocalizationBPS.Content = "B/s: " + String.Format("{0:#,#}",
+                                                            comServers[i].SensorFrameSizeCounter).Replace(',', '.');
+                    }
+                    else if (comServers[i].sensorType == SensorType.SleepSensor)
+                    {
+                        lblSleepSensorFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
+                        lblSleepSensorBPS.Content = "B/s: " + String.Format("{0:#,#}",
+                                                            comServers[i].SensorFrameSizeCounter).Replace(',', '.');
+                    }
+                    else if (comServers[i].sensorType == SensorType.PillDispenser)
+                    {
+                        lblPillDispenserFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
+                        lblPillDispenserBPS.Content = "B/s: " + String.Format("{0:#,#}",
+                                                            comServers[i].SensorFrameSizeCounter).Replace(',', '.');
+                    }
+                    else if (comServers[i].sensorType == SensorType.Wristband)
+                    {
+                        lblWristbandFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
+                        lblWristbandBPS.Content = "B/s: " + String.Format("{0:#,#}",
+                                                            comServers[i].SensorFrameSizeCounter).Replace(',', '.');
+                    }
+                    else if (comServers[i].sensorType == SensorType.VoiceTracker)
+                    {
+                        lblVoiceTrackerFPS.Content = "FPS: " + String.Format("{0:00.0}", comServers[i].SensorFrameCounter);
+                        lblVoiceTrackerBPS.Content = "B/s: " + String.Format("{0:#,#}",
+                                                            comServers[i].SensorFrameSizeCounter).Replace(',', '.');
+                    }
 
-                // Resets after reading so that the next tick shows only the next second's traffic.
-                comServers[i].ResetCounters();
+                    // Resets after reading so that the next tick shows only the next second's traffic.
+                    comServers[i].ResetCounters();
+                }
             }
         }
 
         /// <summary>
-        /// Handles events from every per-sensor data client; the work runs on the thread pool and
-        /// the list and counters are used here without taking myLock.
+        /// Handles events from every per-sensor data client; the work runs on the thread pool, and
+        /// the list and counters are used here under myLock.
         /// </summary>
         private void comEvents(object sender, PropertyChangedEventArgs e)
         {
@@ -315,34 +319,39 @@ namespace PrivaVan
                 }
                 else if (e.PropertyName.StartsWith("close"))
                 {
-                    // The teardown starts only when every data client has reported close; until
-                    // then the list stays intact.
-                    counterCloseComServers++;
-
-                    // Runs once per acquisition session; it resets the ClientID numbering to zero
-                    // so the next "communicator" batch starts again from index 0.
-                    if (counterCloseComServers == comServers.Count)
+                    // Under myLock, as the control handler and the timer use the same list and
+                    // counters, and close events may be handled at the same time.
+                    lock (myLock)
                     {
-                        fpsTimer.Stop();
+                        // The teardown starts only when every data client has reported close; until
+                        // then the list stays intact.
+                        counterCloseComServers++;
 
-                        //Remove all comServers
-                        for (int i = 0; i < comServers.Count; i++)
+                        // Runs once per acquisition session; it resets the ClientID numbering to zero
+                        // so the next "communicator" batch starts again from index 0.
+                        if (counterCloseComServers == comServers.Count)
                         {
-                            // Unsubscribes before clearing so that stale clients raise no events
-                            // into the emptied list.
-                            comServers[i].PropertyChanged -= this.comEvents;
-                            comServers[i] = null;
+                            fpsTimer.Stop();
+
+                            //Remove all comServers
+                            for (int i = 0; i < comServers.Count; i++)
+                            {
+                                // Unsubscribes before clearing so that stale clients raise no events
+                                // into the emptied list.
+                                comServers[i].PropertyChanged -= this.comEvents;
+                                comServers[i] = null;
+                            }
+                            comServers.Clear();
+                            counterClient = 0;
+                            counterCloseComServers = 0;
+
+                            //Reset variables
+                            ClientsStarted.Clear();
+                            AllClientsStarted = false;
+
+                            Application.Current.Dispatcher.BeginInvoke(
+                                new Action(() => tbxInfo.AppendText(" > Acquisition has stopped.\r\n")));
                         }
-                        comServers.Clear();
-                        counterClient = 0;
-                        counterCloseComServers = 0;
-
-                        //Reset variables
-                        ClientsStarted.Clear();
-                        AllClientsStarted = false;
-
-                        Application.Current.Dispatcher.BeginInvoke(
-                            new Action(() => tbxInfo.AppendText(" > Acquisition has stopped.\r\n")));
                     }
                 }
                 else if (e.PropertyName.StartsWith("error"))
@@ -352,9 +361,8 @@ namespace PrivaVan
 
                     //Log to file
                     int clientIndex = ((ClientCommunication)sender).ClientID;
-                    // The ClientID is used as the list index; this relies on the client still
-                    // being in the list.
-                    string[] Errors = comServers[clientIndex].GetErrors();
+                    // Read from the sender itself: the teardown may already have cleared the list.
+                    string[] Errors = ((ClientCommunication)sender).GetErrors();
                     if (Errors != null)
                     {
                         foreach (string err in Errors)
@@ -363,7 +371,7 @@ namespace PrivaVan
                             {
                                 // The "<type>_<id>" prefix tells apart errors from several clients
                                 // that share a sensor type.
-                                errorLog.Add("(" + comServers[clientIndex].sensorType + "_" + clientIndex + ")\r\n" + err);
+                                errorLog.Add("(" + ((ClientCommunication)sender).sensorType + "_" + clientIndex + ")\r\n" + err);
                             }
                             catch (Exception)
                             {
@@ -371,29 +379,33 @@ namespace PrivaVan
                                     new Action(() => tbxInfo.AppendText(" > *** Error: " + "Failed to log the following error...\r\n" + err + "\r\n")));
                             }
                         }
-                        comServers[clientIndex].ClearErrors();
+                        ((ClientCommunication)sender).ClearErrors();
                     }
                 }
                 else if (e.PropertyName.Contains("Frame"))
                 {
                     try
                     {
-                        int clientIndex = ((ClientCommunication)sender).ClientID;
-                        // Only the first frame from each client changes its entry; the key must
-                        // exist, or the lookup throws and the catch below swallows it.
-                        if (!ClientsStarted[clientIndex])
+                        // ClientsStarted is also filled and cleared under myLock.
+                        lock (myLock)
                         {
-                            ClientsStarted[clientIndex] = true;
-                        }
+                            int clientIndex = ((ClientCommunication)sender).ClientID;
+                            // Only the first frame from each client changes its entry; the key must
+                            // exist, or the lookup throws and the catch below swallows it.
+                            if (!ClientsStarted[clientIndex])
+                            {
+                                ClientsStarted[clientIndex] = true;
+                            }
 
-                        // The AllClientsStarted flag keeps the "started" message from being
-                        // written again on later frames.
-                        if (!AllClientsStarted && ClientsStarted.All(p => p.Value))
-                        {
-                            Application.Current.Dispatcher.BeginInvoke(
-                                new Action(() => tbxInfo.AppendText(" > Acquisition started...\r\n")));
+                            // The AllClientsStarted flag keeps the "started" message from being
+                            // written again on later frames.
+                            if (!AllClientsStarted && ClientsStarted.All(p => p.Value))
+                            {
+                                Application.Current.Dispatcher.BeginInvoke(
+                                    new Action(() => tbxInfo.AppendText(" > Acquisition started...\r\n")));
 
-                            AllClientsStarted = true;
+                                AllClientsStarted = true;
+                            }
                         }
 
                         // Background priority lets previews be queued below input and rendering;

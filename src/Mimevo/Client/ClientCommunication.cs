@@ -568,6 +568,7 @@ namespace Mimevo.Client
             }
 
             this.errorLog.Close();
+            cpuCounter.Dispose();
             this.DisposeSensorsAndFrames();
 
             this.tcpLsn.Stop();
