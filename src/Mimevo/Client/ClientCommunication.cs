@@ -139,9 +139,7 @@ namespace Mimevo.Client
             else
                 this.tcpLsnBand = null;
 
-            Task[] tasks = new Task[1];
-            tasks[0] = Task.Run(() => this.WaitForServer());
-            await tasks[0];
+            await Task.Run(() => this.WaitForServer());
 
             Task.Run(() => this.ReadSocket());
         }
@@ -204,7 +202,7 @@ namespace Mimevo.Client
             BinaryReader bandRad = null;
 
             PerformanceCounter cpuCounter = new PerformanceCounter("Process", "% Processor Time",
-                     Process.GetProcessById(Process.GetCurrentProcess().Id).ProcessName);
+                     Process.GetCurrentProcess().ProcessName);
 
             int devicesCompleted = 0;
 
@@ -263,26 +261,20 @@ namespace Mimevo.Client
                             case 3:
                                 int dicSelBytLength = serverRad.ReadInt32();
                                 byte[] recievedSelDict = ReadBytesChunked(serverRad, dicSelBytLength);
-                                Dictionary<SensorType, int> availableDevices =
-                                    Serialization.Deserialize<Dictionary<SensorType, int>>(recievedSelDict);
-
-                                this.SelectedDevices = availableDevices;
+                                this.SelectedDevices = Serialization.Deserialize<Dictionary<SensorType, int>>(recievedSelDict);
 
                                 OnPropertyChanged("SelectedDevices");
                                 break;
                             //* Recieves dictionary of parameters
                             case 4:
-                                int cameraElevationAngle = serverRad.ReadInt32();
-                                int alignROI = serverRad.ReadInt32();
+                                int clientPort = serverRad.ReadInt32();
+                                int clientSensorType = serverRad.ReadInt32();
 
                                 int dicParSelBytLength = serverRad.ReadInt32();
                                 byte[] recievedParSelDict = ReadBytesChunked(serverRad, dicParSelBytLength);
-                                Dictionary<string, string>[] selectedParameters =
-                                    Serialization.Deserialize<Dictionary<string, string>[]>(recievedParSelDict);
+                                this.Parameters = Serialization.Deserialize<Dictionary<string, string>[]>(recievedParSelDict);
 
-                                this.Parameters = selectedParameters;
-
-                                OnPropertyChanged("communicator," + cameraElevationAngle + "," + alignROI + "," + clientName);
+                                OnPropertyChanged("communicator," + clientPort + "," + clientSensorType + "," + clientName);
 
                                 devicesCompleted++;
                                 if (devicesCompleted == SensorUtils.SensorDictionaryCount(this.SelectedDevices))
