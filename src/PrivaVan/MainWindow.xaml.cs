@@ -32,12 +32,12 @@ namespace PrivaVan
         /// Control-channel client that announces sensors and asks for a data client per sensor; set
         /// to null once it reports "close".
         /// </summary>
-        private Mimevo.Client.ClientCommunication communicator;
+        private ClientCommunication communicator;
         /// <summary>
         /// One data client per selected sensor, indexed by the ClientID given at creation, so a
         /// list position always equals that client's ClientID until the list is cleared.
         /// </summary>
-        private List<Mimevo.Client.ClientCommunication> comServers;
+        private List<ClientCommunication> comServers;
         private readonly object myLock = new object();
         /// <summary>
         /// Keyed by ClientID; a value turns true on the first frame from that client, and once all
@@ -77,8 +77,8 @@ namespace PrivaVan
             // errors arrive.
             errorLog = new Logger(50, "Errors.txt", false);
 
-            // Only the ports set here are known from this file; the empty address, zero ID and
-            // null parameters make this the control client rather than a sensor data client.
+            // The empty address, zero ID and null parameters make this the control client rather
+            // than a sensor data client.
             communicator = new ClientCommunication(SensorType.Kinect, 7001, 6001, "", 0, null);
             communicator.PropertyChanged += this.communicatorEvents;
             communicator.BeginListening();
@@ -172,7 +172,7 @@ namespace PrivaVan
 
                     // The ClientID passed here is the index the client will occupy in comServers;
                     // comEvents relies on that match.
-                    comServers.Add(new ClientCommunication((SenseLib.Utils.SensorType)sensorID, nPort, -1, ip, counterClient, parameters));
+                    comServers.Add(new ClientCommunication((SensorType)sensorID, nPort, -1, ip, counterClient, parameters));
                     // Subscribes before BeginListening so that no early event is missed.
                     comServers[counterClient].PropertyChanged += this.comEvents;
                     comServers[counterClient].BeginListening();
@@ -566,11 +566,7 @@ namespace PrivaVan
             request.EndPoint = tbxEndPoint.Text;
             debugOutput("Rest Client Created");
 
-            string strResponse = string.Empty;
-
-            // makeRequest comes from outside this file; the result is only passed
-            // to debugOutput.
-            strResponse= request.makeRequest();
+            string strResponse = request.makeRequest();
 
             debugOutput(strResponse);
         }
